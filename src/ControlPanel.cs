@@ -7,7 +7,6 @@ namespace Drarovia.Scatter
    using System.Windows.Controls;
    using System.Windows;
    using System.Collections.Generic;
-   using Windows.Controls;
 
    public partial class ControlPanel : UserControl, INotifyPropertyChanged
    {

@@ -32,12 +32,12 @@ namespace Drarovia.Scatter {
 		// Constructor
 		// ---------------------------------------------------------------------
 
-		public DataItem(string fileId, string contentFilePath, string visibleFileName,
+		public DataItem(string fileId, string absolutePath, string nameStart,
 		                string extension, long size, long timestamp, bool isPending) {
 			this.fileId = fileId;
 			// Forward slashes become backslashes, so "a/b.txt" is stored as "a\b.txt".
-			this.contentFilePath = contentFilePath.Replace('/', '\\');
-			this.visibleFileName = visibleFileName;
+			this.contentFilePath = absolutePath.Replace('/', '\\');
+			this.visibleFileName = nameStart;
 			this.size = size;
 			this.extension = extension;
 			this.timestamp = timestamp;

@@ -497,10 +497,12 @@ namespace Drarovia.Scatter
 				{
 					RemoveVisibleItems(items);
 
+					// The label is taken now, so choosing another label before the action runs
+					// does not change which label is removed.
+					var label = currentLabel;
 					this.EnqueueAction(() =>
 					{
-						// currentLabel is read when the action runs, not when it was queued.
-						ScatterDataNative.RemoveLabel(items.ToFileIDs(), currentLabel);
+						ScatterDataNative.RemoveLabel(items.ToFileIDs(), label);
 					});
 				}
 			}

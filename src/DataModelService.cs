@@ -437,7 +437,7 @@ namespace Drarovia.Scatter
                         // "signup_success" means a new account was created and "signup_signedin"
                         // means an existing one was signed in; both store the key and reconfigure
                         // the directories.
-                        signupCallback("signup_success" == signupResult ? SignUpResult.SubscriptionCreated : SignUpResult.Success);
+                        signupCallback("signup_success" == signupResult ? SignUpResult.Success : SignUpResult.SuccessSignedIn);
                         break;
                     default:
                         throw new ArgumentException("Invalid signup result");
