@@ -5,6 +5,7 @@
 #include "ScatterLib.h"
 
 #include <cstdio>
+#include <filesystem>
 #include <fstream>
 #include <map>
 #include <string>
@@ -42,8 +43,8 @@ std::string signedInEmail;
 // answered once the temp folder, and so the accounts, are known.
 std::string pendingBackgroundEmail, pendingBackgroundKey;
 
-std::string accountsFilePath() {
-    return tempDirectory + "/accounts.txt";
+std::filesystem::path accountsFilePath() {
+    return std::filesystem::path(std::u8string(tempDirectory.begin(), tempDirectory.end())) / "accounts.txt";
 }
 
 std::map<std::string, std::string> loadAccounts() {
