@@ -28,5 +28,3 @@ struct fileinfo_t {
     int64_t size;
     int64_t timestamp;
 };
-
-SCATTER_API void SCATTER_CALL releaseStringArray(array_t arr);

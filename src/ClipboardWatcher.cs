@@ -32,10 +32,13 @@ namespace Windows.Interop
 
             public ClipboardFormatListener(System.Windows.Window window)
             {
-                // The window need not be shown yet: EnsureHandle creates its handle now.
-                var handle = new WindowInteropHelper(window).EnsureHandle();
-                HwndSource.FromHwnd(handle).AddHook(WndProc);
-                AddClipboardFormatListener(handle);
+                // The listener starts once the window has its handle, when it is first shown.
+                window.SourceInitialized += (sender, e) =>
+                {
+                    var handle = new WindowInteropHelper(window).Handle;
+                    HwndSource.FromHwnd(handle).AddHook(WndProc);
+                    AddClipboardFormatListener(handle);
+                };
             }
 
             private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
