@@ -100,8 +100,11 @@ int64_t nowMs() {
     return duration_cast<milliseconds>(system_clock::now().time_since_epoch()).count();
 }
 
+/// 0 when the file is gone: the watcher may report a file that is deleted right after.
 int64_t writeTimeMs(const fs::path& path) {
-    return duration_cast<milliseconds>(file_clock::to_sys(fs::last_write_time(path)).time_since_epoch()).count();
+    std::error_code ec;
+    auto time = fs::last_write_time(path, ec);
+    return ec ? 0 : duration_cast<milliseconds>(file_clock::to_sys(time).time_since_epoch()).count();
 }
 
 std::string newFileId() {
@@ -334,7 +337,7 @@ SCATTER_API array_t SCATTER_CALL scatter_addFiles(array_t tempFilePaths, array_t
         }
         item.visibleFileName = names[i];
         item.extension = exts[i];
-        item.size = static_cast<int64_t>(fs::file_size(dest));
+        item.size = static_cast<int64_t>(fs::file_size(dest, ec));
         item.timestamp = nowMs();
         item.writeTime = writeTimeMs(dest);
         setItemLabels(item, {}, FOLDER_INBOX);
