@@ -281,17 +281,6 @@ void relabelItems(F change) {
     }
 }
 
-void addLabelToItems(array_t fileIDs, const std::string& label) {
-    for (auto& id : strings(fileIDs)) {
-        auto it = store.items.find(id);
-        if (it != store.items.end()) {
-            auto labels = it->second.labels;
-            labels.push_back(label);
-            setItemLabels(it->second, labels, "");
-        }
-    }
-}
-
 } // namespace
 
 SCATTER_API void SCATTER_CALL scatter_configure(const char* dataDirAbsolutePath, const char* accountName, const char* tempDirPath,
@@ -403,7 +392,14 @@ SCATTER_API void SCATTER_CALL scatter_setFilesLabels(array_t fileIds, array_t la
 }
 
 SCATTER_API void SCATTER_CALL scatter_addLabel(array_t fileIDs, const char* label) {
-    addLabelToItems(fileIDs, str(label));
+    for (auto& id : strings(fileIDs)) {
+        auto it = store.items.find(id);
+        if (it != store.items.end()) {
+            auto labels = it->second.labels;
+            labels.push_back(str(label));
+            setItemLabels(it->second, labels, "");
+        }
+    }
     save();
 }
 
@@ -468,7 +464,9 @@ SCATTER_API bool SCATTER_CALL scatter_shrinkLabel(const char* label) {
         }
         it = next;
     }
-    save();
+    if (shrunk) {
+        save();
+    }
     return shrunk;
 }
 
@@ -505,7 +503,9 @@ SCATTER_API bool SCATTER_CALL scatter_shrink() {
         deleteItem(victim);
         shrunk = true;
     }
-    save();
+    if (shrunk) {
+        save();
+    }
     return shrunk;
 }
 
