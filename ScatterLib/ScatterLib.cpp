@@ -36,7 +36,7 @@ struct Item {
     std::string extension;
     int64_t size = 0;
     int64_t timestamp = 0; // ms since 1970 UTC
-    int64_t writeTime = 0; // of the content file when last seen, ms since 1970 UTC
+    int64_t writeTime = 0; // of the content file when last seen, in the file clock's own count
     std::vector<std::string> labels;
 };
 
@@ -100,11 +100,12 @@ int64_t nowMs() {
     return duration_cast<milliseconds>(system_clock::now().time_since_epoch()).count();
 }
 
-/// 0 when the file is gone: the watcher may report a file that is deleted right after.
-int64_t writeTimeMs(const fs::path& path) {
+/// The file clock's own count, only compared with an earlier one; 0 when the file is gone: the
+/// watcher may report a file that is deleted right after.
+int64_t fileWriteTime(const fs::path& path) {
     std::error_code ec;
     auto time = fs::last_write_time(path, ec);
-    return ec ? 0 : duration_cast<milliseconds>(file_clock::to_sys(time).time_since_epoch()).count();
+    return ec ? 0 : static_cast<int64_t>(time.time_since_epoch().count());
 }
 
 std::string newFileId() {
@@ -283,6 +284,8 @@ void relabelItems(F change) {
 
 } // namespace
 
+SCATTER_API bool SCATTER_CALL scatter_shrink();
+
 SCATTER_API void SCATTER_CALL scatter_configure(const char* dataDirAbsolutePath, const char* accountName, const char* tempDirPath,
     array_t ageShrinkLabels, array_t ageShrinkMaxSeconds, array_t sizeShrinkLabels, int64_t maxSize,
     int64_t maxMobileFileTransferSize, int64_t maxDownloadFileSize) {
@@ -302,6 +305,7 @@ SCATTER_API void SCATTER_CALL scatter_configure(const char* dataDirAbsolutePath,
 
     fs::create_directories(store.dataDir);
     load();
+    scatter_shrink();
 }
 
 SCATTER_API array_t SCATTER_CALL scatter_addFiles(array_t tempFilePaths, array_t fileNames, array_t extensions) {
@@ -328,7 +332,7 @@ SCATTER_API array_t SCATTER_CALL scatter_addFiles(array_t tempFilePaths, array_t
         item.extension = exts[i];
         item.size = static_cast<int64_t>(fs::file_size(dest, ec));
         item.timestamp = nowMs();
-        item.writeTime = writeTimeMs(dest);
+        item.writeTime = fileWriteTime(dest);
         setItemLabels(item, {}, FOLDER_INBOX);
         store.items[id] = item;
         infos.push_back(toFileInfo(id, item));
@@ -408,7 +412,7 @@ SCATTER_API void SCATTER_CALL scatter_removeLabel(array_t fileIDs, const char* l
         auto it = store.items.find(id);
         if (it != store.items.end()) {
             auto labels = it->second.labels;
-            labels.erase(std::remove(labels.begin(), labels.end(), str(label)), labels.end());
+            std::erase_if(labels, [&](const std::string& l) { return isAtOrBeneath(l, str(label)); });
             setItemLabels(it->second, labels, "");
         }
     }
@@ -538,11 +542,11 @@ SCATTER_API bool SCATTER_CALL scatter_checkIfExternallyModified(array_t contentF
                 changed = true;
             } else {
                 auto size = static_cast<int64_t>(fs::file_size(path, ec));
-                auto writeTime = writeTimeMs(path);
+                auto writeTime = fileWriteTime(path);
                 if (size != it->second.size || writeTime != it->second.writeTime) {
                     it->second.size = size;
                     it->second.writeTime = writeTime;
-                    it->second.timestamp = writeTime;
+                    it->second.timestamp = nowMs();
                     changed = true;
                 }
             }
@@ -562,8 +566,8 @@ SCATTER_API bool SCATTER_CALL scatter_checkIfExternallyModified(array_t contentF
         auto ext = path.extension();
         item.extension = ext.empty() ? "" : toUtf8(ext).substr(1);
         item.size = static_cast<int64_t>(fs::file_size(path, ec));
-        item.writeTime = writeTimeMs(path);
-        item.timestamp = item.writeTime;
+        item.writeTime = fileWriteTime(path);
+        item.timestamp = nowMs();
         setItemLabels(item, {}, FOLDER_INBOX);
         store.items[newFileId()] = item;
         changed = true;

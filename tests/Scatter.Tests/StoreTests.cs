@@ -13,6 +13,7 @@ using Xunit;
 public class StoreTests : IDisposable
 {
     private const long Hour = 60 * 60;
+    private const long Day = 60 * 60 * 24;
     private const long Year = 60 * 60 * 24 * 365;
     private readonly string dataDir = Path.Combine(Path.GetTempPath(), "scatter-test-" + Guid.NewGuid());
     private readonly string tempDir;
@@ -172,6 +173,9 @@ public class StoreTests : IDisposable
         ScatterDataNative.AddLabel(Ids(items[0]), work);
         ScatterDataNative.AddLabel(Ids(items[1]), sub);
         ScatterDataNative.AddLabel(Ids(items[1]), tag.CreateChild("Child"));
+        ScatterDataNative.RemoveLabel(Ids(items[1]), tag);
+        Assert.Empty(Names(tag));
+        ScatterDataNative.AddLabel(Ids(items[1]), tag.CreateChild("Child"));
 
         ScatterDataNative.RenameLabel(work, "Job");
         var job = work.RenameTo("Job");
@@ -198,12 +202,11 @@ public class StoreTests : IDisposable
         var items = Add(("old.txt", "12345"), ("new.txt", "12345"));
         ScatterDataNative.RedateItem(items[0], DateTimeOffset.UtcNow.AddHours(-2).ToUnixTimeMilliseconds());
         Configure(maxInboxAge: Hour);
-        ScatterDataNative.Shrink();
         Assert.Equal(new[] { "new.txt" }, Names(DataLabel.FOLDER_INBOX));
 
+        Configure(maxSize: 12);
         var more = Add(("inbox.txt", "12345"), ("trash.txt", "12345"));
         ScatterDataNative.AddLabel(Ids(more[1]), DataLabel.FOLDER_TRASH);
-        Configure(maxSize: 12);
         ScatterDataNative.Shrink();
         Assert.Empty(Names(DataLabel.FOLDER_TRASH));
         Assert.Equal(2, Names(DataLabel.FOLDER_INBOX).Length);
@@ -224,7 +227,9 @@ public class StoreTests : IDisposable
         var changedPath = contentFiles.Single(p => File.ReadAllText(p) == "1");
         File.WriteAllText(changedPath, "longer");
         File.Delete(contentFiles.Single(p => File.ReadAllText(p) == "2"));
-        File.WriteAllText(Path.Combine(dataDir, "dropped.txt"), "new");
+        var dropped = Path.Combine(dataDir, "dropped.txt");
+        File.WriteAllText(dropped, "new");
+        File.SetLastWriteTimeUtc(dropped, DateTime.UtcNow.AddDays(-90));
         File.WriteAllText(Path.Combine(dataDir, ".hidden"), "skipped");
         File.WriteAllText(Path.Combine(tempDir, "tmp-capture.txt"), "skipped");
 
@@ -232,6 +237,10 @@ public class StoreTests : IDisposable
         var listed = ScatterDataNative.ListContentItems(DataLabel.FOLDER_INBOX.Path, "");
         Assert.Equal(new[] { "changed.txt", "dropped.txt" }, listed.Select(i => i.VisibleFileName).OrderBy(n => n));
         Assert.Equal("6 B", listed.Single(i => i.VisibleFileName == "changed.txt").SizeString);
+        Configure(maxInboxAge: 31 * Day);
+        ScatterDataNative.Shrink();
+        Assert.Equal(new[] { "dropped.txt" }, Names(DataLabel.FOLDER_INBOX, "dropped"));
+        Assert.True(File.Exists(dropped));
 
         var watched = Path.Combine(dataDir, "watched.txt");
         File.WriteAllText(watched, "seen");
