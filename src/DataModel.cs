@@ -188,6 +188,10 @@ namespace Drarovia.Scatter
 				ScatterDataNative.MoveLabel(label, destLabel);
 				UpdateVisibleLabels_BG();
 			});
+			if (label.Equals(CurrentLabel))
+			{
+				CurrentLabel = destLabel;
+			}
 		}
 
 		public void RenameLabel(DataLabel label, string newName)
@@ -197,6 +201,10 @@ namespace Drarovia.Scatter
 				ScatterDataNative.RenameLabel(label, newName);
 				UpdateVisibleLabels_BG();
 			});
+			if (label.Equals(CurrentLabel))
+			{
+				CurrentLabel = label.RenameTo(newName);
+			}
 		}
 
 		public void DeleteLabel(DataLabel label)

@@ -252,8 +252,7 @@ namespace Drarovia.Scatter {
                         var oldLabel = Children[0].Label;
                         var newLabel = DataLabel.Create(newName, oldLabel.Name);
                         Children[0].label = newLabel;
-                        DataModel.DeleteLabel(oldLabel);
-                        DataModel.CreateLabel(newLabel);
+                        DataModel.MoveLabel(oldLabel, newLabel);
                         name = newName;
                         OnPropertyChanged("Name");
                     }
