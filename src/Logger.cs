@@ -48,7 +48,7 @@ namespace Drarovia.Scatter
             {
                 try
                 {
-                    File.AppendAllText(logFilePath, string.Format("{0:u} {1} {2}{3}", DateTime.Now, level, text, Environment.NewLine));
+                    File.AppendAllText(logFilePath, string.Format("{0:u} {1} {2}{3}", DateTime.UtcNow, level, text, Environment.NewLine));
                 }
                 catch (IOException)
                 {
