@@ -5,19 +5,30 @@ using Xunit;
 
 /// <summary>
 /// The settings that the Settings tab saves and the start loads. On Linux the roaming folder
-/// follows XDG_CONFIG_HOME, pointed here at a folder of the test's own.
+/// follows XDG_CONFIG_HOME, pointed here at a folder of the test's own; elsewhere the user's own
+/// settings file is kept and put back.
 /// </summary>
 public class ConfigurationTests : IDisposable
 {
     private readonly string configHome = Path.Combine(Path.GetTempPath(), "scatter-config-" + Guid.NewGuid());
+    private readonly byte[] userConfig;
 
     public ConfigurationTests()
     {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", configHome);
+        userConfig = File.Exists(PathConfig.ConfigFilePath) ? File.ReadAllBytes(PathConfig.ConfigFilePath) : null;
     }
 
     public void Dispose()
     {
+        if (userConfig != null)
+        {
+            File.WriteAllBytes(PathConfig.ConfigFilePath, userConfig);
+        }
+        else
+        {
+            File.Delete(PathConfig.ConfigFilePath);
+        }
         if (Directory.Exists(configHome))
         {
             Directory.Delete(configHome, true);
