@@ -96,6 +96,7 @@ namespace Drarovia.Scatter
             Connect();
             ReConfigureNetLayer(); // initialize net layer
             dataModel.Configure(); // this sets up the data directories
+            CreateFavoritesShortcut();
             dataModel.Load();
             SetupFilesystemWatcher();
 

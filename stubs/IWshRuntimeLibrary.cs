@@ -1,7 +1,9 @@
 // Stand-in for the Windows Script Host COM library (IWshRuntimeLibrary), which no package
 // registry serves. It holds only what DataModelService.CreateFavoritesShortcut uses; its
-// shortcut is a plain file at the shortcut path that names the target, not a shell link.
-using System.IO;
+// shortcut is saved through the Windows Script Host's own COM object ("WScript.Shell"),
+// late-bound, which writes a real shell link.
+using System;
+using System.Reflection;
 
 namespace IWshRuntimeLibrary
 {
@@ -36,7 +38,11 @@ namespace IWshRuntimeLibrary
 
             public void Save()
             {
-                File.WriteAllText(pathLink, TargetPath);
+                Type shellType = Type.GetTypeFromProgID("WScript.Shell");
+                object shell = Activator.CreateInstance(shellType);
+                object link = shellType.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { pathLink });
+                link.GetType().InvokeMember("TargetPath", BindingFlags.SetProperty, null, link, new object[] { TargetPath });
+                link.GetType().InvokeMember("Save", BindingFlags.InvokeMethod, null, link, null);
             }
         }
     }
