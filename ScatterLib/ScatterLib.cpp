@@ -282,6 +282,20 @@ void relabelItems(F change) {
     }
 }
 
+/// Applies a change to the labels of the items named, keeping each item in one folder.
+template <typename F>
+void relabelFiles(array_t fileIDs, F change) {
+    for (auto& id : strings(fileIDs)) {
+        auto it = store.items.find(id);
+        if (it != store.items.end()) {
+            auto labels = it->second.labels;
+            change(labels);
+            setItemLabels(it->second, labels, "");
+        }
+    }
+    save();
+}
+
 } // namespace
 
 SCATTER_API bool SCATTER_CALL scatter_shrink();
@@ -396,27 +410,14 @@ SCATTER_API void SCATTER_CALL scatter_setFilesLabels(array_t fileIds, array_t la
 }
 
 SCATTER_API void SCATTER_CALL scatter_addLabel(array_t fileIDs, const char* label) {
-    for (auto& id : strings(fileIDs)) {
-        auto it = store.items.find(id);
-        if (it != store.items.end()) {
-            auto labels = it->second.labels;
-            labels.push_back(str(label));
-            setItemLabels(it->second, labels, "");
-        }
-    }
-    save();
+    relabelFiles(fileIDs, [&](std::vector<std::string>& labels) { labels.push_back(str(label)); });
 }
 
 SCATTER_API void SCATTER_CALL scatter_removeLabel(array_t fileIDs, const char* label) {
-    for (auto& id : strings(fileIDs)) {
-        auto it = store.items.find(id);
-        if (it != store.items.end()) {
-            auto labels = it->second.labels;
-            std::erase_if(labels, [&](const std::string& l) { return isAtOrBeneath(l, str(label)); });
-            setItemLabels(it->second, labels, "");
-        }
-    }
-    save();
+    std::string removed = str(label);
+    relabelFiles(fileIDs, [&](std::vector<std::string>& labels) {
+        std::erase_if(labels, [&](const std::string& l) { return isAtOrBeneath(l, removed); });
+    });
 }
 
 SCATTER_API array_t SCATTER_CALL scatter_getAllLabels() {
