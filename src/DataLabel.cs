@@ -49,7 +49,7 @@ namespace Drarovia.Scatter {
 		public static readonly DataLabel TYPE_OFFICE_XLS = Create("Type/Office/Spreadsheet");
 
 		/// <summary>
-		/// Order here does not affect sorting; CompareTo only asks whether a label is in this list.
+		/// CompareTo sorts the built-in labels first, in the order of this list.
 		/// </summary>
 		public static readonly IList<DataLabel> BuiltInLabels = new List<DataLabel> {
 			FOLDER_INBOX, FOLDER_TRASH, FOLDER_ARCHIVE,
@@ -79,9 +79,10 @@ namespace Drarovia.Scatter {
 		}
 
 		public int CompareTo(DataLabel other) {
-			// Any built-in label compares equal to everything, so sorting keeps only user labels
-			// in name order relative to one another.
-			if (IsBuiltIn || other.IsBuiltIn) return 0;
+			// Built-in labels come first, in the order of BuiltInLabels, and user labels follow in
+			// name order: a user label's index of -1, taken unsigned, is larger than any other.
+			int index = BuiltInLabels.IndexOf(this), otherIndex = BuiltInLabels.IndexOf(other);
+			if (index >= 0 || otherIndex >= 0) return ((uint)index).CompareTo((uint)otherIndex);
 			return StringComparer.OrdinalIgnoreCase.Compare(Name, other.Name);
 		}
 		

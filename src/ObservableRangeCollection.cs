@@ -8,10 +8,16 @@ namespace Drarovia.Scatter
 	public class ObservableRangeCollection<T> : ObservableCollection<T>
 	{
 		/// <summary>
-		/// Shadows the base event, so handlers subscribed through INotifyPropertyChanged are raised
-		/// only by the private helper below.
+		/// Overrides the base event, so handlers subscribed through INotifyPropertyChanged are kept
+		/// here; the base class's own notifications reach them through OnPropertyChanged below.
 		/// </summary>
 		protected override event PropertyChangedEventHandler PropertyChanged;
+
+		protected override void OnPropertyChanged(PropertyChangedEventArgs e)
+		{
+			if (PropertyChanged != null)
+				PropertyChanged(this, e);
+		}
 
 		public void SetContent(IEnumerable<T> values)
 		{

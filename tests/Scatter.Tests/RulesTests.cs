@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using Drarovia.Scatter;
@@ -125,13 +127,15 @@ public class RulesTests
     }
 
     [Fact]
-    public void UserLabelsSortByNameIgnoringCaseAndBuiltInLabelsKeepTheirPlace()
+    public void UserLabelsSortByNameIgnoringCaseAfterTheBuiltInLabelsInTheirOrder()
     {
         var b = DataLabel.Create("Folder/b");
         var a = DataLabel.Create("Folder/A");
         Assert.True(b.CompareTo(a) > 0);
         Assert.True(a.CompareTo(DataLabel.Create("Work/a/b")) < 0);
-        Assert.Equal(0, a.CompareTo(DataLabel.FOLDER_INBOX));
+        var labels = new List<DataLabel> { b, DataLabel.FOLDER_TRASH, a, DataLabel.FOLDER_INBOX };
+        labels.Sort();
+        Assert.Equal(new[] { DataLabel.FOLDER_INBOX, DataLabel.FOLDER_TRASH, a, b }, labels);
         Assert.True(DataLabel.FOLDER_TRASH.IsBuiltIn);
         Assert.False(a.IsBuiltIn);
     }
@@ -157,6 +161,17 @@ public class RulesTests
     public void AgesShowAsTheLargestWholeStep(long age, string text)
     {
         Assert.Equal(text, StringUtil.GetAgeString(age));
+    }
+
+    [Fact]
+    public void TheShownListsTellTheirBindingsOfEachChange()
+    {
+        var list = new ObservableRangeCollection<string>();
+        var changes = new List<string>();
+        ((INotifyPropertyChanged)list).PropertyChanged += (sender, e) => changes.Add(e.PropertyName);
+        list.Add("a");
+        list.SetContent(new[] { "b", "c" });
+        Assert.Equal(new[] { "Count", "Item[]", "Count", "Item[]" }, changes);
     }
 
     [Fact]
