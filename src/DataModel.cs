@@ -705,15 +705,22 @@ namespace Drarovia.Scatter
 						var fileIdsHashSet = new HashSet<string>(fileIds);
 
 						// Otherwise the list is reloaded only if a synced id is shown now, to
-						// avoid needless refreshes. This reads visibleItems off the UI thread.
-						foreach (DataItem item in visibleItems)
+						// avoid needless refreshes. visibleItems is read on the UI thread, which
+						// alone changes it.
+						App.Instance.BeginInvoke(() =>
 						{
-							if (fileIdsHashSet.Contains(item.FileId))
+							foreach (DataItem item in visibleItems)
 							{
-								UpdateVisibleItems_BG();
-								break;
+								if (fileIdsHashSet.Contains(item.FileId))
+								{
+									EnqueueAction(() =>
+									{
+										UpdateVisibleItems_BG();
+									});
+									break;
+								}
 							}
-						}
+						});
 					}
 				}
 

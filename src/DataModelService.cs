@@ -91,10 +91,10 @@ namespace Drarovia.Scatter
                 SignupFinished,
                 SigninFinished);
 
+            ReConfigureNetLayer(); // initialize net layer
             // Marks the service connected as soon as stored credentials exist; a later
             // authentication failure arrives as a background sign-in result that clears them.
             Connect();
-            ReConfigureNetLayer(); // initialize net layer
             dataModel.Configure(); // this sets up the data directories
             CreateFavoritesShortcut();
             dataModel.Load();

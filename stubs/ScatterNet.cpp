@@ -39,9 +39,6 @@ namespace {
 scatter_NetServiceCallbacks callbacks;
 std::string tempDirectory;
 std::string signedInEmail;
-// DataModelService signs in in the background before it calls scatter_init: that sign-in is
-// answered once the temp folder, and so the accounts, are known.
-std::string pendingBackgroundEmail, pendingBackgroundKey;
 
 std::filesystem::path accountsFilePath() {
     return std::filesystem::path(std::u8string(tempDirectory.begin(), tempDirectory.end())) / "accounts.txt";
@@ -86,10 +83,6 @@ void signinFinished(const std::string& email, const std::string& key, int32_t re
 SCATTER_API void SCATTER_CALL scatter_init(const char* deviceName, const char* osName, const char* scatterVersion,
     const char* tempDirectoryPath) {
     tempDirectory = tempDirectoryPath;
-    if (!pendingBackgroundEmail.empty()) {
-        signinFinished(pendingBackgroundEmail, pendingBackgroundKey, -1);
-        pendingBackgroundEmail.clear();
-    }
 }
 
 SCATTER_API void SCATTER_CALL scatter_setNetServiceCallbacks(scatter_NetServiceCallbacks netServiceCallbacks) {
@@ -117,12 +110,7 @@ SCATTER_API void SCATTER_CALL scatter_signin(const char* email, const char* pass
 }
 
 SCATTER_API void SCATTER_CALL scatter_signin_background(const char* email, const char* keyData) {
-    if (tempDirectory.empty()) {
-        pendingBackgroundEmail = email;
-        pendingBackgroundKey = keyData;
-    } else {
-        signinFinished(email, keyData, -1);
-    }
+    signinFinished(email, keyData, -1);
 }
 
 SCATTER_API void SCATTER_CALL scatter_signout() {
