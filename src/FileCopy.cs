@@ -30,6 +30,8 @@ namespace Drarovia.Scatter
             fileop.hNameMappings = IntPtr.Zero;
 
             int retVal = ShellApi.SHFileOperation(ref fileop);
+            Marshal.FreeHGlobal(fileop.pFrom);
+            Marshal.FreeHGlobal(fileop.pTo);
             // Tells Explorer to refresh its views so copied files show up at once.
             ShellApi.SHChangeNotify(0x7FFFFFFF, 3, IntPtr.Zero, IntPtr.Zero);
             if (retVal != 0)

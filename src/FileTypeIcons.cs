@@ -19,6 +19,9 @@ namespace Drarovia.Scatter
         [DllImport("shell32.dll")]
         private static extern IntPtr SHGetFileInfo(string pszPath, uint dwFileAttributes, ref SHFILEINFO psfi, uint cbSizeFileInfo, uint uFlags);
 
+        [DllImport("user32.dll")]
+        private static extern bool DestroyIcon(IntPtr hIcon);
+
         static Dictionary<string, ImageSource> icons = new Dictionary<string, ImageSource>();
 
         /// <summary>
@@ -40,10 +43,15 @@ namespace Drarovia.Scatter
 
         private static ImageSource ToImageSource(System.Drawing.Icon icon)
         {
+            // No icon from the shell gives no image, and the next call asks the shell again.
+            if (icon == null)
+                return null;
             ImageSource imageSource = Imaging.CreateBitmapSourceFromHIcon(
                  icon.Handle,
                  Int32Rect.Empty,
                  System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+            // The image is a copy, so the shell's icon handle is released.
+            DestroyIcon(icon.Handle);
 
             return imageSource;
         }

@@ -119,7 +119,7 @@ namespace Drarovia.Scatter {
         public event PropertyChangedEventHandler PropertyChanged;
 
 
-        private readonly string group;
+        private string group;
         private DataLabel label;
         private string name;
         private LabelTreeNode parent;
@@ -164,8 +164,8 @@ namespace Drarovia.Scatter {
         }
 
         /// <summary>
-        /// Each label node subscribes to the model's PropertyChanged and never unsubscribes, so
-        /// nodes from earlier rebuilds keep tracking CurrentLabel.
+        /// Each label node listens to the model's PropertyChanged through a weak event, so nodes
+        /// from earlier rebuilds can be collected.
         /// </summary>
         private LabelTreeNode(DataLabel label) {
             this.label = label;
@@ -173,7 +173,7 @@ namespace Drarovia.Scatter {
             // The initial state is set here because later changes only arrive through
             // DataModel_PropertyChanged.
             this.isCurrentLabel = label.Equals(DataModel.CurrentLabel);
-            DataModel.PropertyChanged += DataModel_PropertyChanged;
+            PropertyChangedEventManager.AddHandler(DataModel, DataModel_PropertyChanged, "CurrentLabel");
         }
         
         private void DataModel_PropertyChanged(object sender, PropertyChangedEventArgs e) {
@@ -253,6 +253,7 @@ namespace Drarovia.Scatter {
                         var newLabel = DataLabel.Create(newName, oldLabel.Name);
                         Children[0].label = newLabel;
                         DataModel.MoveLabel(oldLabel, newLabel);
+                        group = newName;
                         name = newName;
                         OnPropertyChanged("Name");
                     }
@@ -270,11 +271,10 @@ namespace Drarovia.Scatter {
                 DataModel.DeleteLabel(Label);
                 // Needs a parent, which every label node has once it is placed in the tree.
                 parent.children.Remove(this);
-                // A group left empty is taken out of the tree too, unless it has no parent.
+                // A group left empty is taken out of the tree too; groups are the top level of the
+                // visible labels, whatever node the tree was built under.
                 if (parent.IsGroup && parent.Children.Count == 0) {
-                    if (parent.parent != null) {
-                        parent.parent.children.Remove(parent);
-                    }
+                    DataModel.VisibleLabels.Remove(parent);
                 }
             }
         }
@@ -334,9 +334,9 @@ namespace Drarovia.Scatter {
             get { return isSelected; }
             set {
                 if (value != isSelected) {
-                    // Selecting or deselecting a label node makes its label current; the model's
-                    // change event then updates IsCurrentLabel on all label nodes.
-                    if (label != null) {
+                    // Selecting a label node makes its label current; the model's change event
+                    // then updates IsCurrentLabel on all label nodes.
+                    if (label != null && value) {
                         DataModel.CurrentLabel = label;
                     }
                     this.isSelected = value;

@@ -230,10 +230,10 @@ namespace Drarovia.Scatter
 
 		protected void Item_OnDoubleClick (object sender, MouseButtonEventArgs e)
 		{
-			// Content may not be a DataItem, and OpenItem reads item.IsPending without a null
-			// check.
+			// Content may not be a DataItem; then there is nothing to open.
 			var item = ((ListViewItem)sender).Content as DataItem;
-			OpenItem (item);
+			if (item != null)
+				OpenItem (item);
 		}
 
 		protected void Url_OnClick (object sender, RoutedEventArgs e)

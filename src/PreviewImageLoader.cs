@@ -20,7 +20,7 @@ namespace Drarovia.Scatter
             bmp.BeginInit();
             bmp.DecodePixelHeight = 100; // for faster loading; since we don't show fullsize images anyway, we don't need to load them fully
             bmp.CacheOption = BitmapCacheOption.OnLoad; // This is needed, since the preview image won't stay as long as the (labelFilePath) content file is deleted immediately after drag-drop. Do not make it lazy.
-            bmp.UriSource = new Uri("file://" + contentFilePath);
+            bmp.StreamSource = new MemoryStream(File.ReadAllBytes(contentFilePath)); // read as a path, not parsed as a URI
             bmp.Rotation = exifRotation; // Automatic rotation for mobile images with EXIF rotation informatioon
             bmp.EndInit();
             bmp.Freeze();

@@ -37,6 +37,7 @@ namespace Drarovia.Scatter {
         [DllImport("ScatterLib.dll", CallingConvention = CallingConvention.Cdecl)]
         [return: MarshalAs(UnmanagedType.I1)]
         private static extern bool scatter_shrinkLabel(
+            [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = $"{nameof(Drarovia)}.{nameof(Scatter)}.{nameof(Utf8Marshaler)}")]
             string label);
 
         [DllImport("ScatterLib.dll", CallingConvention = CallingConvention.Cdecl)]
@@ -420,7 +421,7 @@ namespace Drarovia.Scatter {
 
         public static void ForceDownload(DataItem item) {
             var fileIDArr = MarshalStringArray(new[] { item.FileId });
-            scatter_forceDownload(fileIDArr);
+            releaseStringArray(scatter_forceDownload(fileIDArr));
             ReleaseManagedSideAllocatedStringArray(fileIDArr);
         }
 

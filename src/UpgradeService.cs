@@ -83,6 +83,8 @@ namespace Drarovia.Scatter {
                 using (var sha1 = SHA1.Create()) {
                     using (var file = File.OpenRead(filePath)) {
                         var hash = sha1.ComputeHash(file);
+                        // Closed before the result is handed on, so the UI thread may delete it.
+                        file.Close();
                         // Lowercase hex; the expected value is compared without regard to case.
                         var hashStr = String.Concat(Array.ConvertAll(hash, x => x.ToString("x2")));
 

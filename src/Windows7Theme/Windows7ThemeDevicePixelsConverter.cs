@@ -24,7 +24,7 @@ namespace Windows7Theme
          }
 
          // M11 is the horizontal scale; at 144 DPI it is 1.5, so a parameter of "3" yields 2.
-         return double.Parse(parameter as string) / matrix.M11;
+         return double.Parse(parameter as string, System.Globalization.CultureInfo.InvariantCulture) / matrix.M11;
       }
 
       public object ConvertBack(object value,
