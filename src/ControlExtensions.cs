@@ -9,7 +9,7 @@ namespace Drarovia.Scatter
         /// Returns the nearest element of type T, starting with current itself. Stops with null at
         /// the first element that is not a Visual.
         /// </summary>
-        public static T FindAnchestor<T>(this DependencyObject current) where T : DependencyObject
+        public static T FindAncestor<T>(this DependencyObject current) where T : DependencyObject
         {
             do
             {

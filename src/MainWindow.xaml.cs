@@ -122,7 +122,7 @@ namespace Drarovia.Scatter
 		void ListView_DragStart (object sender, RoutedEventArgs e)
 		{
 			var list = sender as ListView;
-			var selectedViewItem = ((DependencyObject)e.OriginalSource).FindAnchestor<ListViewItem> ();
+			var selectedViewItem = ((DependencyObject)e.OriginalSource).FindAncestor<ListViewItem> ();
 			if (selectedViewItem != null)
 			{
 				var selectedDataItem = (DataItem)list.ItemContainerGenerator.ItemFromContainer (selectedViewItem);
@@ -146,7 +146,7 @@ namespace Drarovia.Scatter
 
 		protected void TreeView_DragStart (object sender, RoutedEventArgs e)
 		{
-			var selectedViewItem = ((DependencyObject)e.OriginalSource).FindAnchestor<System.Windows.Controls.TreeViewItem> ();
+			var selectedViewItem = ((DependencyObject)e.OriginalSource).FindAncestor<System.Windows.Controls.TreeViewItem> ();
 			if (selectedViewItem != null)
 			{
 				var selectedNode = selectedViewItem.Header as LabelTreeNode;
@@ -173,7 +173,7 @@ namespace Drarovia.Scatter
 			// Defaults to None so drops outside a label node, or with data neither paste check
 			// accepts, are refused.
 			e.Effects = System.Windows.DragDropEffects.None;
-			var targetViewItem = ((DependencyObject)e.OriginalSource).FindAnchestor<System.Windows.Controls.TreeViewItem> ();
+			var targetViewItem = ((DependencyObject)e.OriginalSource).FindAncestor<System.Windows.Controls.TreeViewItem> ();
 			if (targetViewItem != null)
 			{
 				var targetNode = targetViewItem.Header as LabelTreeNode;
@@ -196,7 +196,7 @@ namespace Drarovia.Scatter
 
 		public void TreeView_Drop (object sender, DragEventArgs e)
 		{
-			var targetViewItem = ((DependencyObject)e.OriginalSource).FindAnchestor<System.Windows.Controls.TreeViewItem> ();
+			var targetViewItem = ((DependencyObject)e.OriginalSource).FindAncestor<System.Windows.Controls.TreeViewItem> ();
 			if (targetViewItem != null)
 			{
 				var targetNode = targetViewItem.Header as LabelTreeNode;

@@ -8,7 +8,7 @@ namespace Windows7Theme
    /// <summary>
    /// Produces a left margin of Length per nesting level, so indentation grows with tree depth.
    /// </summary>
-   public class Winodws7ThemeTreeViewItemDepthConverter : IValueConverter
+   public class Windows7ThemeTreeViewItemDepthConverter : IValueConverter
    {
       public double Length
       {
