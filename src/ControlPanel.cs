@@ -283,7 +283,7 @@ namespace Drarovia.Scatter
             // user files are not mixed with synced data.
             if (!IsEmptyOrDataDir(path))
             {
-               path = System.IO.Path.Combine(path, "Scatter");
+               path = System.IO.Path.Combine(path, PathConfig.DataDirectoryName);
             }
 
             DataFolderBox.Text = path;
@@ -303,8 +303,8 @@ namespace Drarovia.Scatter
       private static bool IsEmptyOrDataDir(string path)
       {
          return !System.IO.Directory.EnumerateFileSystemEntries(path).Any()
-            || "Scatter".Equals(System.IO.Path.GetFileName(path))
-            || System.IO.Directory.EnumerateFiles(path, ".scatter*").Any();
+            || PathConfig.DataDirectoryName.Equals(System.IO.Path.GetFileName(path))
+            || System.IO.Directory.EnumerateFiles(path, PathConfig.MetadataPattern).Any();
       }
 
    }

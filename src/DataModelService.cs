@@ -294,7 +294,7 @@ namespace Drarovia.Scatter
                 return;
             }
 
-            string scatterShortcut = System.IO.Path.Combine(linksFolder, "Scatter.lnk");
+            string scatterShortcut = System.IO.Path.Combine(linksFolder, PathConfig.FavoritesLnkFileName);
             if (System.IO.File.Exists(scatterShortcut))
             {
                 return;
@@ -417,18 +417,18 @@ namespace Drarovia.Scatter
                 }
                 switch (signupResult)
                 {
-                    case "signup_error_protocol_mismatch":
+                    case ScatterNetNative.SIGNUP_ERROR_PROTOCOL_MISMATCH:
                         signupCallback(SignUpResult.ProtocolMismatch);
                         break;
-                    case "signup_error_connect":
-                    case "signup_error_server":
+                    case ScatterNetNative.SIGNUP_ERROR_CONNECT:
+                    case ScatterNetNative.SIGNUP_ERROR_SERVER:
                         signupCallback(SignUpResult.ServerFailure);
                         break;
-                    case "signup_error_email_exists":
+                    case ScatterNetNative.SIGNUP_ERROR_EMAIL_EXISTS:
                         signupCallback(SignUpResult.DuplicateEmail);
                         break;
-                    case "signup_success":
-                    case "signup_signedin":
+                    case ScatterNetNative.SIGNUP_SUCCESS:
+                    case ScatterNetNative.SIGNUP_SIGNEDIN_INSTEAD:
                         App.Instance.Configuration.Email = signupOrSigninEmail;
                         App.Instance.Configuration.VisibleAccountEmail = signupOrSigninEmail;
                         App.Instance.Configuration.KeyData = keyData;
@@ -438,7 +438,7 @@ namespace Drarovia.Scatter
                         // "signup_success" means a new account was created and "signup_signedin"
                         // means an existing one was signed in; both store the key and reconfigure
                         // the directories.
-                        signupCallback("signup_success" == signupResult ? SignUpResult.Success : SignUpResult.SuccessSignedIn);
+                        signupCallback(ScatterNetNative.SIGNUP_SUCCESS == signupResult ? SignUpResult.Success : SignUpResult.SuccessSignedIn);
                         break;
                     default:
                         throw new ArgumentException("Invalid signup result");
@@ -457,14 +457,14 @@ namespace Drarovia.Scatter
                 {
                     switch (signinResult)
                     {
-                        case "signin_error_authentication_denied":
+                        case ScatterNetNative.SIGNIN_ERROR_AUTHENTICATION_DENIED:
                             App.Instance.Configuration.Email = null;
                             App.Instance.Configuration.KeyData = null;
                             App.Instance.Configuration.Save();
                             this.IsConnected = false;
                             this.StartSignInOrOut(); // try signing in again
                             break;
-                        case "signin_error_protocol_mismatch":
+                        case ScatterNetNative.SIGNIN_ERROR_PROTOCOL_MISMATCH:
                             // The flag limits this dialog to once per run, however often
                             // background sign-in fails this way.
                             if (!backgroundSigninNewVersionDialogShown)
@@ -482,18 +482,18 @@ namespace Drarovia.Scatter
                 }
                 switch (signinResult)
                 {
-                    case "signin_error_protocol_mismatch":
+                    case ScatterNetNative.SIGNIN_ERROR_PROTOCOL_MISMATCH:
                         signinCallback(SignInResult.ProtocolMismatch);
                         break;
-                    case "signin_error_connect":
-                    case "signin_error_server":
+                    case ScatterNetNative.SIGNIN_ERROR_CONNECT:
+                    case ScatterNetNative.SIGNIN_ERROR_SERVER:
                         signinCallback(SignInResult.ServerFailure);
                         break;
-                    case "signin_error_email_free":
-                    case "signin_error_authentication_denied":
+                    case ScatterNetNative.SIGNIN_ERROR_EMAIL_FREE:
+                    case ScatterNetNative.SIGNIN_ERROR_AUTHENTICATION_DENIED:
                         signinCallback(SignInResult.InvalidCredentials);
                         break;
-                    case "signin_success":
+                    case ScatterNetNative.SIGNIN_SUCCESS:
                         App.Instance.Configuration.Email = signupOrSigninEmail;
                         App.Instance.Configuration.VisibleAccountEmail = signupOrSigninEmail;
                         App.Instance.Configuration.KeyData = keyData;
@@ -523,7 +523,7 @@ namespace Drarovia.Scatter
             }
             // Items copied out of the app's own list carry this format; capturing them again would
             // add a duplicate.
-            if (Clipboard.ContainsData("ScatterItems")) // check if the copied thing is scatter item. if so, do not capture it. 
+            if (Clipboard.ContainsData(DataModel.DataItemsClipboardData)) // check if the copied thing is scatter item. if so, do not capture it. 
             {
                 return;
             }

@@ -237,7 +237,7 @@ namespace Drarovia.Scatter {
             set {
                 // Blank input and the text "<null>" are ignored, but renaming mode still ends
                 // below.
-                if (!string.IsNullOrWhiteSpace(value) && !"<null>".Equals(value)) {
+                if (!string.IsNullOrWhiteSpace(value) && !RenameTextBox.Null.Equals(value)) {
                     string newName = value.Trim();
                     if (IsLabel) {
                         var oldLabel = label;
@@ -380,9 +380,9 @@ namespace Drarovia.Scatter {
         /// where it already is, or onto itself.
         /// </summary>
         public bool CanPasteLabel(IDataObject data) {
-            if (data.GetDataPresent("ScatterLabel")) {
+            if (data.GetDataPresent(DataModel.DataLabelClipboardData)) {
                 // The clipboard holds the label path written by CreateClipboardData.
-                var newLabel = DataLabel.Create(data.GetData("ScatterLabel") as string);
+                var newLabel = DataLabel.Create(data.GetData(DataModel.DataLabelClipboardData) as string);
                 if (IsLabel) {
                     return !newLabel.Equals(Label) && newLabel.Group.Equals(Label.Group);
                 }
@@ -398,8 +398,8 @@ namespace Drarovia.Scatter {
         /// group, and only within its own group. Any other data goes to the target label.
         /// </summary>
         public void PasteData(IDataObject data) {
-            if (data.GetDataPresent("ScatterLabel")) {
-                var newLabel = DataLabel.Create(data.GetData("ScatterLabel") as string);
+            if (data.GetDataPresent(DataModel.DataLabelClipboardData)) {
+                var newLabel = DataLabel.Create(data.GetData(DataModel.DataLabelClipboardData) as string);
                 if (IsLabel) {
                     if (newLabel.Group.Equals(Label.Group)) {
                         DataModel.MoveLabel(newLabel, Label.CreateChild(newLabel.Name));
@@ -422,7 +422,7 @@ namespace Drarovia.Scatter {
         public DataObject CreateClipboardData() {
             if (IsLabel && !Label.IsBuiltIn) {
                 var result = new DataObject();
-                result.SetData("ScatterLabel", Label.Path);
+                result.SetData(DataModel.DataLabelClipboardData, Label.Path);
                 return result;
             }
             else return null;
