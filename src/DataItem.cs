@@ -10,7 +10,7 @@ using System.Windows.Media.Imaging;
 
 namespace Drarovia.Scatter {
 	/// <summary>
-	/// An item stored within a local <see cref="ScatterModel"/>.
+	/// An item stored within a local <see cref="DataModel"/>.
 	/// </summary>
 	public class DataItem : INotifyPropertyChanged, ISelectableListViewItemBase {
 		// Never changes.
@@ -47,7 +47,7 @@ namespace Drarovia.Scatter {
 		/// <summary>
 		/// <para>
 		/// Updates the <see cref="ObservableRangeCollection{DataItem}"/> with the supplied
-		/// items, that will be observed by a <see cref="SelectableListView"/>.
+		/// items, that will be observed by a <see cref="ListView"/>.
 		/// </para>
 		/// </summary>
 		/// <para>

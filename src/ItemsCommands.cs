@@ -388,7 +388,7 @@ namespace Drarovia.Scatter
         /// </summary>
         public static void SetCallbacks(
             LogMessageDelegate logMessageDelegate,
-            SyncMessageReceivedDelegate syncMessageRecivedDelegate,
+            SyncMessageReceivedDelegate syncMessageReceivedDelegate,
             ConnectionEstablishedDelegate connectionEstablishedDelegate,
             ConnectionClosedDelegate connectionClosedDelegate,
             SignupFinishedDelegate signupFinishedDelegate,
@@ -400,7 +400,7 @@ namespace Drarovia.Scatter
             var callbacks = new scatter_NetServiceCallbacks
                 {
                     logMessage = logMessageDelegate,
-                    syncMessageReceived = syncMessageRecivedDelegate,
+                    syncMessageReceived = syncMessageReceivedDelegate,
                     connectionEstablished = connectionEstablishedDelegate,
                     connectionClosed = connectionClosedDelegate,
                     isMobileNetworkActive = null,

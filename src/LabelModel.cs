@@ -76,18 +76,18 @@ namespace Drarovia.Scatter {
             if (oldParentNode != null) {
                 // IndexOf uses Equals, so a freshly made node finds the old node with the same
                 // group or label.
-                var pos2 = oldParentNode.Children.IndexOf(node);
-                if (pos2 >= 0) {
-                    oldNode = oldParentNode.Children[pos2];
+                var oldPos = oldParentNode.Children.IndexOf(node);
+                if (oldPos >= 0) {
+                    oldNode = oldParentNode.Children[oldPos];
                 }
             }
 
             // check whether node exists in new list
-            int pos3 = children.IndexOf(node);
-            if (pos3 >= 0) {
+            int existingPos = children.IndexOf(node);
+            if (existingPos >= 0) {
                 // This level already exists, so only the rest of the path is added, under the
                 // existing node, and the fresh node is dropped.
-                children[pos3].AddChilds(path, pos - 1, oldNode);
+                children[existingPos].AddChilds(path, pos - 1, oldNode);
                 return;
             }
 

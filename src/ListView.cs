@@ -51,17 +51,17 @@ namespace Drarovia.Scatter
 
 				// Clears the flag on items that were selected last time but no longer are; this
 				// must run before selectedItems is overwritten below.
-				foreach (var iii in selectedItems.Except(selected))
+				foreach (var item in selectedItems.Except(selected))
 				{
-					iii.IsSelected = false;
+					item.IsSelected = false;
 				}
 
 				selectedItems.Clear();
 				selectedItems.AddRange(selected);
 
-				foreach (var iii in selectedItems)
+				foreach (var item in selectedItems)
 				{
-					iii.IsSelected = true;
+					item.IsSelected = true;
 				}
 			}
 		}

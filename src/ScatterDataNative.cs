@@ -20,7 +20,7 @@ namespace Drarovia.Scatter {
             string accountName,
             [MarshalAs(UnmanagedType.CustomMarshaler, MarshalType = $"{nameof(Drarovia)}.{nameof(Scatter)}.{nameof(Utf8Marshaler)}")]
             string tempDirPath,
-            array_t agerShrinkLabels,
+            array_t ageShrinkLabels,
             array_t ageShrinkMaxSeconds,
             array_t sizeShrinkLabels,
             long maxSize,
@@ -329,13 +329,13 @@ namespace Drarovia.Scatter {
             var fileNamesArr = MarshalStringArray(fileNames);
             var extArr = MarshalStringArray(extensions);
 
-            // Despite the variable name, the result is an array of fileinfo_t.
-            // UnmarshalFileInfoArray reads it and releases it.
-            var filesIdsArr = scatter_addFiles(tempFilePathsArr, fileNamesArr, extArr);
+            // The result is an array of fileinfo_t. UnmarshalFileInfoArray reads it and releases
+            // it.
+            var fileInfosArr = scatter_addFiles(tempFilePathsArr, fileNamesArr, extArr);
 
-            var filesInfos = UnmarshalFileInfoArray(filesIdsArr);
+            var fileInfos = UnmarshalFileInfoArray(fileInfosArr);
 
-            foreach (var fileInfo in filesInfos) {
+            foreach (var fileInfo in fileInfos) {
                 items.Add(new DataItem(
                     fileId: fileInfo.fileId, 
                     absolutePath: fileInfo.contentFilePath,
