@@ -37,10 +37,9 @@ namespace Drarovia.Scatter
                         // iterate the array indexes grabbing the char of each one
                         // and convert it into a char type.  then we pass that into
                         // the GetValue function of the Registry Key class
-                        var mruArray = mruListValue.ToString();
-                        for (int i = 0; i < mruArray.Length; i++)
+                        for (int i = 0; i < mruListValue.Length; i++)
                         {
-                            curChar = mruArray[i];
+                            curChar = mruListValue[i];
                             var mruEntry = fileExtKey.GetValue(curChar.ToString()) as string;
                             if (mruEntry != null)
                             {

@@ -34,8 +34,7 @@ namespace Drarovia.Scatter
             icons.TryGetValue(ext, out icon);
             if (icon == null)
             {
-                var iconProto = GetFileIcon(ext, true);
-                icon = ToImageSource(iconProto);
+                icon = ToImageSource(GetFileIcon(ext, true));
                 icons[ext] = icon;
             }
             return icon;

@@ -218,10 +218,7 @@ namespace Drarovia.Scatter {
         }
 
         private string GetTempDownloadFilename() {
-            var name = Path.GetRandomFileName();
-            var directory = TempDownloadDirectory;
-            var path = Path.Combine(directory, name);
-            return path;
+            return Path.Combine(TempDownloadDirectory, Path.GetRandomFileName());
         }
     }
 

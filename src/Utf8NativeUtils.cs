@@ -30,14 +30,13 @@ namespace Drarovia.Scatter
 		public static unsafe string FromUtf8StringPtr(nint pNativeData)
 		{
 			// Find terminating null character.
-			byte* walk = (byte*) (System.IntPtr) pNativeData;
+			byte* walk = (byte*) pNativeData;
 			while (*walk != 0)
 				walk++;
 
-			var length = (int) (long) ((((nint) walk) - ((nint) (System.IntPtr) pNativeData))/1);
+			var length = (int) (walk - (byte*) pNativeData);
 
-			var result = new string((sbyte*) (System.IntPtr) pNativeData, 0, length, Encoding.UTF8);
-			return result;
+			return new string((sbyte*) pNativeData, 0, length, Encoding.UTF8);
 		}
 
 		public static void ReleaseUtf8StringPtr(nint pNativeData)
