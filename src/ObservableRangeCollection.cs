@@ -35,8 +35,7 @@ namespace Drarovia.Scatter
 
 		private void OnPropertyChanged(string property)
 		{
-			if (PropertyChanged != null)
-				PropertyChanged(this, new PropertyChangedEventArgs(property));
+			OnPropertyChanged(new PropertyChangedEventArgs(property));
 		}
 	}
 }
