@@ -173,7 +173,7 @@ namespace Drarovia.Scatter {
             // The initial state is set here because later changes only arrive through
             // DataModel_PropertyChanged.
             this.isCurrentLabel = label.Equals(DataModel.CurrentLabel);
-            PropertyChangedEventManager.AddHandler(DataModel, DataModel_PropertyChanged, "CurrentLabel");
+            PropertyChangedEventManager.AddHandler(DataModel, DataModel_PropertyChanged, string.Empty);
         }
         
         private void DataModel_PropertyChanged(object sender, PropertyChangedEventArgs e) {
